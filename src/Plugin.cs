@@ -315,8 +315,7 @@ namespace KickBecomeBones
                     // player. The kicker is therefore punished once, by the victim alone.
                     if (__instance == null || __instance != Character.localCharacter) return true;
 
-                    bool kick = IsKickFrom(info);
-                    if (!kick)
+                    if (!IsKickFrom(info))
                     {
                         // This check only decides whether to log; the fall runs either way.
                         if (info.Sender != null && Character.localCharacter != null
