@@ -225,16 +225,15 @@ namespace KickBecomeBones
             {
                 if (!_guiLogged) { _guiLogged = true; Log.LogInfo("NoticeRenderer OnGUI is active (IMGUI works)."); }
 
-                List<Notice> list = notices;
-                if (list.Count == 0) return;
+                if (notices.Count == 0) return;
 
                 float now = Time.time;
                 // 移除过期
-                for (int i = list.Count - 1; i >= 0; i--)
+                for (int i = notices.Count - 1; i >= 0; i--)
                 {
-                    if (now - list[i].ShownAt > 8f) list.RemoveAt(i);
+                    if (now - notices[i].ShownAt > 8f) notices.RemoveAt(i);
                 }
-                if (list.Count == 0) return;
+                if (notices.Count == 0) return;
 
                 // Style setup runs here because GUI.skin can only be read inside OnGUI. Once
                 // _style exists, a failed font load is never retried.
@@ -247,7 +246,7 @@ namespace KickBecomeBones
                 float y = Screen.height * 0.68f;
 
                 Color old = GUI.color;
-                foreach (Notice n in list)
+                foreach (Notice n in notices)
                 {
                     float alpha = 1f;
                     float age = now - n.ShownAt;
